@@ -1,0 +1,7 @@
+namespace ZENMETRA.DAL.Dependency.DTO
+{
+    /// <summary>
+    /// Severity attached to a command execution outcome.
+    /// </summary>
+    public enum ExecutionResult { Warning, Error }
+}
