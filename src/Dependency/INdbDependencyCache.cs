@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.DAL.Dependency.Base;
 using ZENMETRA.DAL.Dependency.DTO;
-using ZENMETRA.Common.Cache;
 using System.Runtime.Caching;
 using ZENMETRA.DAL.Dependency.Helper;
-using ZENMETRA.Logging.Helper;
 using ZENMETRA.DAL.Dependency.Enums;
 
 namespace ZENMETRA.DAL.Dependency

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.DAL.Dependency.Base;
 using ZENMETRA.DAL.Dependency.DTO;
-using ZENMETRA.Logging.Helper;
 
 namespace ZENMETRA.DAL.Dependency
 {

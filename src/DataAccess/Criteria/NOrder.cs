@@ -36,11 +36,11 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
         }
         public override string ToString()
         {
-            return MemberName + " " + (this.SortDir == NOrderDir.ASC ? "ASC" : "DESC");
+            return MemberName + " " + (this.SortDir == NOrderDir.Ascending ? "ASC" : "DESC");
         }
         public NOrder Revert()
         {
-            this.SortDir = this.SortDir == NOrderDir.ASC ? NOrderDir.DESC : NOrderDir.ASC;
+            this.SortDir = this.SortDir == NOrderDir.Ascending ? NOrderDir.Descending : NOrderDir.Ascending;
             return this;
         }
     }

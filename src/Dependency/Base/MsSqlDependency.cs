@@ -84,7 +84,7 @@ namespace ZENMETRA.DAL.Dependency.Base
             var cacheType = typeof(SqlDependency);
             // Reads a private static table inside SqlDependency by reflection. The table has
             // entries only after SqlDependency.Start has run for some connection.
-            FieldInfo info = cacheType.GetField("_serverUserHash", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo info = cacheType.GetField("s_serverUserHash", BindingFlags.NonPublic | BindingFlags.Static);
 
             var dependencyCollection = (System.Collections.IDictionary)info.GetValue(null);
 

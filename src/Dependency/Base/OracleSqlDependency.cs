@@ -47,7 +47,8 @@ namespace ZENMETRA.DAL.Dependency.Base
         private void _sqlDependency_OnChange(object sender, OracleNotificationEventArgs e)
         {
             // Delete, Insert and Update become change events, Error goes to the error event, and
-            // Restart re-registers. Every other info value is ignored.
+            // Startup, sent when the database is up again, re-registers. Every other info value is
+            // ignored.
             if (e.Info == OracleNotificationInfo.Delete || e.Info == OracleNotificationInfo.Insert || e.Info == OracleNotificationInfo.Update)
             {
                 var nInfo = DependencyNotificationInfo.Insert;
@@ -89,7 +90,7 @@ namespace ZENMETRA.DAL.Dependency.Base
                     RequestedCommand = this.Command
                 });
             }
-            else if (e.Info == OracleNotificationInfo.Restart)
+            else if (e.Info == OracleNotificationInfo.Startup)
             {
                 // The old registration is dropped without RemoveRegistration, then the stored
                 // command is registered again synchronously.

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using ZENMETRA.Common.Types.Patterns;
 using ZENMETRA.Common.Utils.Diagnostics.Tracing;
 using ZENMETRA.Common.Utils.Extensions;
+using ZENMETRA.DAL.Dependency.Enums;
 
 namespace ZENMETRA.DAL.Dependency.Base
 {

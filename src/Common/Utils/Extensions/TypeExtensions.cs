@@ -1,0 +1,34 @@
+using System;
+
+namespace ZENMETRA.Common.Utils.Extensions
+{
+    /// <summary>
+    /// Checks on types.
+    /// </summary>
+    public static class TypeExtensions
+    {
+        /// <summary>
+        /// True for the numeric primitive types and decimal.
+        /// </summary>
+        public static bool IsNumeric(this Type type)
+        {
+            switch (Type.GetTypeCode(type))
+            {
+                case TypeCode.Byte:
+                case TypeCode.SByte:
+                case TypeCode.Int16:
+                case TypeCode.UInt16:
+                case TypeCode.Int32:
+                case TypeCode.UInt32:
+                case TypeCode.Int64:
+                case TypeCode.UInt64:
+                case TypeCode.Single:
+                case TypeCode.Double:
+                case TypeCode.Decimal:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    }
+}
