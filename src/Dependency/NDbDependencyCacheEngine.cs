@@ -922,14 +922,16 @@ namespace ZENMETRA.DAL.Dependency
                     _serviceAliveCommand.Dispose();
                     _serviceAliveCommand = null;
                 }
-
-                // This also raises OnDependencyStop, while the write lock is held.
-                RecycleObjects();
             }
             finally
             {
                 _cacheLock.ExitWriteLock();
             }
+
+            // This also raises OnDependencyStop. It runs after the write lock is released, because
+            // disposing a PostgreSQL dependency waits for its listener thread, which may be waiting
+            // for that lock in _dbDependency_DataChangeOccureEvent.
+            RecycleObjects();
         }
 
     }

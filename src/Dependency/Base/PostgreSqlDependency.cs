@@ -279,8 +279,6 @@ namespace ZENMETRA.DAL.Dependency.Base
 
                     if (status == PostgreNotificationStatus.listen)
                     {
-                        _listenDb = true;
-
                         // The 1-second wait timeout makes the loop recheck _listenDb at least once
                         // a second.
                         while (_listenDb)
@@ -480,11 +478,6 @@ namespace ZENMETRA.DAL.Dependency.Base
             // With unlisten, ExecuteListener sends the command on a new connection and returns
             // without waiting.
             ExecuteListener(PostgreNotificationStatus.unlisten);
-
-            if (th.Assigned())
-            {
-                th.Abort();
-            }
 
             // The Elapsed handler checks Assigned because the field becomes null here.
             this._chcekConnectionTimer.Stop();

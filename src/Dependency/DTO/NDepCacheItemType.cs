@@ -54,7 +54,7 @@ namespace ZENMETRA.DAL.Dependency.DTO
         /// <summary>
         /// default constructor
         /// </summary>
-        public NDepCacheItemType() : this(string.Empty, string.Empty, null) { }
+        public NDepCacheItemType() : this(string.Empty) { }
 
         /// <summary>
         /// constructor of instance with database table name
@@ -92,9 +92,8 @@ namespace ZENMETRA.DAL.Dependency.DTO
         /// <param name="columns">database table column namesa</param>
         public NDepCacheItemType(string tableName, string keyColumnName, params string[] columns)
         {
-            // string.Empty is a string, so the default and table-name constructors end up here.
-            // The key array then holds one entry, which is not empty, so SetColumns keeps it. A
-            // null columns argument arrives as a null array, not an empty one.
+            // The default and table-name constructors end up here and then reset the key array to
+            // null. A null columns argument arrives as a null array, not an empty one.
             this.TableName = tableName;
             this.KeyColumnNames = new string[] { keyColumnName };
             this.Columns = columns;
