@@ -33,7 +33,7 @@ namespace ZENMETRA.DAL.Dependency.Base
 
                 if (_settings.TimerInterval > 0)
                 {
-                    _checkDbTask = TaskLibExtensions.PeriodicTask(() => RunTaskFromTimer(), TimeSpan.FromSeconds(_settings.TimerInterval), _checkTaskCancellationToken);
+                    _checkDbTask = TaskLibExtensions.PeriodicTask(() => RunTaskFromTimer(), TimeSpan.FromMilliseconds(_settings.TimerInterval), _checkTaskCancellationToken);
                 }
             }
         }

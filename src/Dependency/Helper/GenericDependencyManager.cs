@@ -59,9 +59,9 @@ namespace ZENMETRA.DAL.Dependency.Helper
         {
             var dependencyKey = callBack.SubscriberId.ToString();
             var cacheItem = new CacheItem(dependencyKey, callBack);
-            // AddOrGetExisting returns null only when the key was new, so a duplicate id leaves
-            // the first callback in place and yields false.
-            var res = _dependencies.AddOrGetExisting(cacheItem, new CacheItemPolicy()) == null;
+            // For a new key AddOrGetExisting returns a CacheItem whose Value is null, so a duplicate
+            // id leaves the first callback in place and yields false.
+            var res = _dependencies.AddOrGetExisting(cacheItem, new CacheItemPolicy()).Value == null;
             return res;
         }
 
