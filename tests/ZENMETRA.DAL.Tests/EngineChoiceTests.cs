@@ -8,21 +8,6 @@ namespace ZENMETRA.DAL.Tests
 {
     public class EngineChoiceTests
     {
-        private class SettingsProvider : NDbDependencyCacheProvider<NDefaultDepCacheItem>
-        {
-            private readonly NDbDependencySettings _settings;
-
-            public SettingsProvider(NDbDependencySettings settings)
-            {
-                _settings = settings;
-            }
-
-            protected override NDbDependencySettings GetSettings()
-            {
-                return _settings;
-            }
-        }
-
         private static INdbDependencyCache<NDefaultDepCacheItem> EngineFor(string connectionString, NDepCacheItemType itemType)
         {
             return new SettingsProvider(NDbDependencySettingsHelper.DependencySettingsByConnString(connectionString, 0).ExSettings(true, itemType)).CurrentDbDependencyCache;

@@ -23,28 +23,6 @@ namespace ZENMETRA.DAL.Tests
     /// </summary>
     public class RestCallBackTests : IDisposable
     {
-        private class RestProvider : NDbDependencyCacheProvider<NDefaultDepCacheItem>
-        {
-            private readonly NDbDependencySettings _settings;
-            private readonly string _criteria;
-
-            public RestProvider(NDbDependencySettings settings, string criteria = "")
-            {
-                _settings = settings;
-                _criteria = criteria;
-            }
-
-            protected override NDbDependencySettings GetSettings()
-            {
-                return _settings;
-            }
-
-            protected override string GetRuntimeCriteria()
-            {
-                return _criteria;
-            }
-        }
-
         private readonly ConcurrentQueue<Tuple<DependencyNotificationInfo, NDepChangeItemPkList>> _events = new ConcurrentQueue<Tuple<DependencyNotificationInfo, NDepChangeItemPkList>>();
         private IGenericDependencyCallBack _subscribed;
 
@@ -68,9 +46,9 @@ namespace ZENMETRA.DAL.Tests
             return NDbDependencySettingsHelper.DependencySettingsByRestAddr(baseAddress).ExSettings(new NDepCacheItemType(tableName), listAddress, "api/subscribe", "api/unsubscribe");
         }
 
-        private RestProvider Start(NDbDependencySettings settings, string criteria = "")
+        private SettingsProvider Start(NDbDependencySettings settings, string criteria = "")
         {
-            var provider = new RestProvider(settings, criteria);
+            var provider = new SettingsProvider(settings, criteria);
             provider.OnCacheDataChangeOccured += (sender, info, items) => _events.Enqueue(Tuple.Create(info, items));
             provider.StartListener();
             return provider;
@@ -147,7 +125,7 @@ namespace ZENMETRA.DAL.Tests
             provider.DisposeAll();
 
             var errors = new ConcurrentQueue<string>();
-            var bad = new RestProvider(Settings("orders"), "missing_column > 1");
+            var bad = new SettingsProvider(Settings("orders"), "missing_column > 1");
             bad.OnCommandExecutionError += (sender, args) => errors.Enqueue(args.Message);
             bad.OnCacheDataChangeOccured += (sender, info, items) => _events.Enqueue(Tuple.Create(info, items));
             bad.StartListener();
@@ -205,15 +183,15 @@ namespace ZENMETRA.DAL.Tests
 
                 int logouts = 0;
                 GenericDependencyHelper.Logout = callBack => logouts++;
-                Assert.Equal("no token", Assert.ThrowsAny<Exception>(() => new RestProvider(Settings("orders", baseAddress)).GetTables()).Message);
+                Assert.Equal("no token", Assert.ThrowsAny<Exception>(() => new SettingsProvider(Settings("orders", baseAddress)).GetTables()).Message);
 
                 GenericDependencyHelper.Login = (IGenericDependencyCallBack callBack, out Dictionary<string, List<string>> headers) =>
                     headers = new Dictionary<string, List<string>> { { "X-Token", new List<string> { "secret" } } };
-                var tables = new RestProvider(Settings("orders", baseAddress)).GetTables();
+                var tables = new SettingsProvider(Settings("orders", baseAddress)).GetTables();
                 Assert.Equal(new[] { "id", "name" }, tables["orders"]);
                 Assert.Equal(1, logouts);
 
-                Assert.Equal("no such list", Assert.ThrowsAny<Exception>(() => new RestProvider(Settings("orders", baseAddress, "api/other")).GetTables()).Message);
+                Assert.Equal("no such list", Assert.ThrowsAny<Exception>(() => new SettingsProvider(Settings("orders", baseAddress, "api/other")).GetTables()).Message);
                 Assert.Equal(1, logouts);
             }
         }

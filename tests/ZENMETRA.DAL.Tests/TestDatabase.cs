@@ -92,4 +92,29 @@ namespace ZENMETRA.DAL.Tests
             return LastRowVersion;
         }
     }
+
+    /// <summary>
+    /// A provider over the settings and runtime criteria it is given.
+    /// </summary>
+    internal class SettingsProvider : NDbDependencyCacheProvider<NDefaultDepCacheItem>
+    {
+        private readonly NDbDependencySettings _settings;
+        private readonly string _criteria;
+
+        public SettingsProvider(NDbDependencySettings settings, string criteria = "")
+        {
+            _settings = settings;
+            _criteria = criteria;
+        }
+
+        protected override NDbDependencySettings GetSettings()
+        {
+            return _settings;
+        }
+
+        protected override string GetRuntimeCriteria()
+        {
+            return _criteria;
+        }
+    }
 }
