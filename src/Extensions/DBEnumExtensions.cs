@@ -90,8 +90,9 @@ namespace ZENMETRA.DAL.Extensions
             FieldInfo info = type.GetField(@enum.ToString());
             if (info == null)
                 NTrace.Instance().Fatal("Null Field info : " + @enum.ToString());
-            var obj = info.GetCustomAttributes(typeof(NDBValueAttribute), false).SingleOrDefault();
-            // Without the attribute the stored value is the member's integer.
+            var obj = info.Assigned() ? info.GetCustomAttributes(typeof(NDBValueAttribute), false).SingleOrDefault() : null;
+            // Without the attribute, or without a member of this value, the stored value is the
+            // integer.
             var att = obj != null ? ((NDBValueAttribute)obj).Value : Convert.ToInt32(@enum);
 
             EnumValues[key] = att;

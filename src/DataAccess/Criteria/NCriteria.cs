@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 using System.Runtime.Serialization;
 
 using ZENMETRA.Common.Utils.Extensions;
@@ -57,17 +60,29 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
             string result = string.Empty;
             if (Left is NCriteria)
             {
-                result += ((NCriteria)Left).ToString();
+                result += ToGroupString((NCriteria)Left);
             }
             if (Composition.Assigned() && Right is NCriteria)
             {
-                result += " " + Composition.ToString() + " " + ((NCriteria)Right).ToString();
+                result += " " + Composition.ToString() + " " + ToGroupString((NCriteria)Right);
             }
             if (!(Left is NCriteria))
             {
                 result = ToSqlString(this);
             }
+            else if (ApplyNot)
+            {
+                result = string.Format("NOT( {0} )", result);
+            }
             return result;
+        }
+        /// <summary>
+        /// A composite inside another one is put in parentheses, so "(a Or b) And c" keeps its
+        /// meaning in SQL, where And binds before Or.
+        /// </summary>
+        static string ToGroupString(NCriteria criteria)
+        {
+            return criteria.Left is NCriteria ? "( " + criteria.ToString() + " )" : criteria.ToString();
         }
         static readonly Dictionary<NCrType, string> _criteriaToString = new Dictionary<NCrType, string>()
         {
@@ -91,6 +106,14 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
             return Convert.ToString(value).Replace("'", "''");
         }
 
+        /// <summary>
+        /// Numbers are written as they are, in the invariant culture; other values are quoted.
+        /// </summary>
+        static string ToSqlValue(object value)
+        {
+            return value.GetType().IsNumeric() ? Convert.ToString(value, CultureInfo.InvariantCulture) : string.Format("'{0}'", EscapeSqlValue(value));
+        }
+
         static string ToSqlString(NCriteria criteria)
         {
             if (!(criteria.Left is string))
@@ -99,9 +122,13 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
             }
 
             string right = null;
-            string restr = _criteriaToString[criteria.CriteriaType.Value];
+            // Equality with a null value becomes a null check, since "= null" matches no row.
+            NCrType crType = criteria.CriteriaType.Value;
+            if (criteria.Right.NotAssigned() && (crType == NCrType.IsEqualTo || crType == NCrType.IsNotEqualTo))
+                crType = crType == NCrType.IsEqualTo ? NCrType.IsNull : NCrType.IsNotNull;
+            string restr = _criteriaToString[crType];
             string left = criteria.Left.ToString();
-            if (criteria.CriteriaType == NCrType.IsNotNull || criteria.CriteriaType == NCrType.IsNull) right = "";
+            if (crType == NCrType.IsNotNull || crType == NCrType.IsNull) right = "";
             else
             {
                 if (criteria.ValueIsFieldName)
@@ -116,9 +143,10 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
                         case NCrType.IsInsensitiveLike: right = string.Format("'{0}'", "%" + EscapeSqlValue(criteria.Right) + "%");           break;
                         case NCrType.StartsWith:        right = string.Format("'{0}'", EscapeSqlValue(criteria.Right) + "%");                   break;
                         case NCrType.EndsWith:          right = string.Format("'{0}'", "%" + EscapeSqlValue(criteria.Right));                  break;
-                        default:                        right = (criteria.Right.GetType().IsNumeric()) ? 
-                                    Convert.ToString(criteria.Right) : 
-                                    string.Format("'{0}'", EscapeSqlValue(criteria.Right));                                   break;
+                        // A list or other collection gives the value list of the in-operator.
+                        case NCrType.IsContainedIn when criteria.Right is IEnumerable && !(criteria.Right is string):
+                            right = "(" + string.Join(", ", ((IEnumerable)criteria.Right).Cast<object>().Select(ToSqlValue)) + ")"; break;
+                        default:                        right = ToSqlValue(criteria.Right);                                                      break;
                     }
                 }
             }
@@ -158,10 +186,14 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
             return DoJunction(nCrLeft, NCrComposition.Or, nCrRight);
         }
 
+        /// <summary>
+        /// Returns a negated copy, so the operand is left as it was and a double negation cancels.
+        /// </summary>
         public static NCriteria operator !(NCriteria criteria)
         {
-            criteria.ApplyNot = true;
-            return criteria;
+            var result = (NCriteria)criteria.MemberwiseClone();
+            result.ApplyNot = !criteria.ApplyNot;
+            return result;
         }
 
         public static bool operator ==(NCriteria nCrLeft, NCriteria nCrRight)
@@ -197,7 +229,8 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
         #region Equality
         public bool Equals(NCriteria other)
         {
-            return Composition == other.Composition && ApplyNot == other.ApplyNot && Equals(Left, other.Left) && Equals(Right, other.Right);
+            return other.Assigned() && Composition == other.Composition && ApplyNot == other.ApplyNot && CriteriaType == other.CriteriaType &&
+                ValueIsFieldName == other.ValueIsFieldName && Equals(Left, other.Left) && Equals(Right, other.Right);
         }
         public override bool Equals(object obj)
         {

@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 
+using ZENMETRA.Common.Utils.Extensions;
+
 namespace ZENMETRA.DAL.DataAccess.Criteria
 {
     [Serializable]
@@ -24,15 +26,15 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
         public NOrderDir SortDir { get; set; }
         public override int GetHashCode()
         {
-            return this.MemberName.GetHashCode();
+            return this.MemberName.Assigned() ? this.MemberName.GetHashCode() : 0;
         }
         public override bool Equals(object obj)
         {
-            return this.Equals((NOrder)obj);
+            return obj is NOrder && this.Equals((NOrder)obj);
         }
         public bool Equals(NOrder other)
         {
-            return MemberName.Equals(other.MemberName);
+            return other.Assigned() && string.Equals(MemberName, other.MemberName);
         }
         public override string ToString()
         {
