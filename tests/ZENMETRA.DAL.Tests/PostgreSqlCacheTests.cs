@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Npgsql;
 using ZENMETRA.DAL.Dependency;
@@ -168,6 +169,33 @@ namespace ZENMETRA.DAL.Tests
                 Assert.False(provider.DependencyServiceAlive("0"));
                 Assert.Equal(builder.Database, provider.DatabaseName);
                 Assert.Equal(builder.Host, provider.ServerAddress);
+            }
+            finally
+            {
+                provider.DisposeAll();
+            }
+        }
+
+        [Fact]
+        public void ADroppedListenerConnectionIsReportedAndTheListenerStartsAgain()
+        {
+            var provider = new OrdersProvider(TestDatabase.CreateTable("zt_dropped"));
+            var events = new ConcurrentQueue<DependencyNotificationInfo>();
+            int stops = 0;
+            provider.OnDependencyStop += sender => Interlocked.Increment(ref stops);
+            provider.OnCacheDataChangeOccured += (sender, info, items) => events.Enqueue(info);
+            try
+            {
+                provider.StartListener();
+                Assert.True(TestDatabase.WaitFor(() => provider.Id != null));
+                var id = provider.Id;
+
+                TestDatabase.Execute("SELECT pg_terminate_backend(@p0)", int.Parse(id));
+                Assert.True(TestDatabase.WaitFor(() => stops == 1 && provider.Id != null && provider.Id != id));
+
+                TestDatabase.Execute("UPDATE zt_dropped SET name = @p0 WHERE id = @p1", "deux", 2);
+                Assert.True(TestDatabase.WaitFor(() => events.Contains(DependencyNotificationInfo.Update)));
+                Assert.Equal("deux", Name(provider.Get("2")));
             }
             finally
             {

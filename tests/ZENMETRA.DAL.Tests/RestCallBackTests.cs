@@ -95,6 +95,9 @@ namespace ZENMETRA.DAL.Tests
         [Fact]
         public void ChangeOccuredReachesTheProviderWithTheRows()
         {
+            var failing = new GenericDbDependencyCallBack(Guid.NewGuid(), "orders", null, null);
+            failing.OnChangeData += (sender, e) => throw new InvalidOperationException("a failing subscriber");
+            GenericDependencyHelper.Subscribe(failing);
             var provider = Start(Settings("orders"));
 
             GenericDependencyHelper.ChangeOccured("orders", DependencyNotificationInfo.Update, Rows(1, 2), "by table");

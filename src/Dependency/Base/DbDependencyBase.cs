@@ -52,7 +52,7 @@ namespace ZENMETRA.DAL.Dependency.Base
         public virtual Task RunDependencyAsync(string connectionString, string command)
         {
             RunDependency(connectionString, command);
-            return null;
+            return Task.CompletedTask;
         }
         public virtual void RunDependency(string connectionString, string command)
         {

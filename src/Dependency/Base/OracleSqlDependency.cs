@@ -204,10 +204,10 @@ namespace ZENMETRA.DAL.Dependency.Base
 
                     if (async)
                     {
-                        // The task is not awaited, so CheckCommandState can run before
-                        // registration and find no query id. Exceptions from the task do not reach
-                        // the catch below.
-                        ExecuteDepAsync(cmd);
+                        // The registration is waited for, so the command is not disposed while it
+                        // runs, CheckCommandState finds its query id, and its errors reach the
+                        // catch below.
+                        ExecuteDepAsync(cmd).GetAwaiter().GetResult();
                     }
                     else
                     {
@@ -278,8 +278,7 @@ namespace ZENMETRA.DAL.Dependency.Base
         /// <returns></returns>
         public override async Task RunDependencyAsync(string connectionString, string command)
         {
-            // Execution is started without being awaited, so the returned task does not track when
-            // the query finishes.
+            // The returned task completes when the query has run and the registration is checked.
             RunDependency(connectionString, command, true);
         }
 

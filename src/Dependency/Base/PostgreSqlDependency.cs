@@ -212,7 +212,17 @@ namespace ZENMETRA.DAL.Dependency.Base
         /// </summary>
         private void RunDep()
         {
-            ExecuteListener(PostgreNotificationStatus.listen);
+            try
+            {
+                ExecuteListener(PostgreNotificationStatus.listen);
+            }
+            catch (Exception)
+            {
+                // ExecuteListener has logged the failure, such as a dropped connection. It is
+                // reported like a failed probe, since an exception on this thread would end the
+                // process.
+                NotifyChangeEvent(DependencyNotificationInfo.Error, null);
+            }
         }
 
         /// <summary>
@@ -466,7 +476,9 @@ namespace ZENMETRA.DAL.Dependency.Base
             // second.
             this._listenDb = false;
 
-            if (th.Assigned())
+            // The listener thread itself disposes this when it reports its own failure, and then
+            // must not wait for itself.
+            if (th.Assigned() && th != Thread.CurrentThread)
             {
                 // This spins until the listener thread ends, so UNLISTEN is sent only after the
                 // loop has stopped.
@@ -476,8 +488,15 @@ namespace ZENMETRA.DAL.Dependency.Base
             }
 
             // With unlisten, ExecuteListener sends the command on a new connection and returns
-            // without waiting.
-            ExecuteListener(PostgreNotificationStatus.unlisten);
+            // without waiting. When the database cannot be reached, the failure is logged there and
+            // ignored here, so the timer is still stopped and disposed.
+            try
+            {
+                ExecuteListener(PostgreNotificationStatus.unlisten);
+            }
+            catch (Exception)
+            {
+            }
 
             // The Elapsed handler checks Assigned because the field becomes null here.
             this._chcekConnectionTimer.Stop();

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Runtime.Serialization;
@@ -8,12 +9,14 @@ namespace ZENMETRA.DAL.Dependency.DTO
     /// Row holder keyed by the column names the reader returns.
     /// </summary>
     [DataContract(Name = "NDefaultDepCacheItem", Namespace = "http://www.vendor.example/ZENMETRA/")]
+    [KnownType(typeof(DBNull))]
     public class NDefaultDepCacheItem : INDepCacheItem
     {
         #region Declerations
         /// <summary>
         /// deger tutan nesne
         /// </summary>
+        [DataMember]
         private Dictionary<string, object> _columnValuePair = new Dictionary<string, object>();
         #endregion
 
@@ -24,8 +27,8 @@ namespace ZENMETRA.DAL.Dependency.DTO
         /// <returns>ilgili kolonun degeri</returns>
         public object GetColumnValue(string columnName)
         {
-            // DataContractSerializer does not run field initializers, so the dictionary can be
-            // null after deserialization. An unknown column also returns null.
+            // DataContractSerializer does not run field initializers, so the dictionary is null
+            // after deserializing an item that had none. An unknown column also returns null.
             if (_columnValuePair != null && _columnValuePair.ContainsKey(columnName))
             {
                 return _columnValuePair[columnName];
@@ -41,9 +44,10 @@ namespace ZENMETRA.DAL.Dependency.DTO
         /// <returns>ilgili kolonun degeri</returns>
         public T GetColumnValue<T>(string columnName)
         {
-            // This is an unboxing cast, so T must be exactly the stored type. A database NULL is
-            // stored as DBNull and fails for other value and reference types.
-            return (T)this.GetColumnValue(columnName);
+            // This is an unboxing cast, so T must be exactly the stored type. A database NULL,
+            // stored as DBNull, and an unknown column give the default of T.
+            var value = this.GetColumnValue(columnName);
+            return value == null || value == DBNull.Value ? default(T) : (T)value;
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using System.Runtime.Caching;
 using System.Text;
 using System.Threading.Tasks;
 using ZENMETRA.Common.Types.Patterns;
+using ZENMETRA.Common.Utils.Diagnostics.Tracing;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.Common.Utils.Serialization;
 using ZENMETRA.DAL.Dependency.Base;
@@ -180,8 +181,16 @@ namespace ZENMETRA.DAL.Dependency.Helper
                         || eventArgs.ChangedItems.Rows.NotAssigned()
                         || eventArgs.ChangedItems.Rows.Count <= 0)) continue;
 
-                //Otherwise event raised asynchronously
-                await CallOnChangeAsync(callBack, eventArgs);
+                //Otherwise event raised asynchronously. A failing subscriber is logged, and the
+                //others are still notified.
+                try
+                {
+                    await CallOnChangeAsync(callBack, eventArgs);
+                }
+                catch (Exception ex)
+                {
+                    NTrace.Instance().Error(ex);
+                }
             }
 
         }

@@ -31,9 +31,10 @@ namespace ZENMETRA.DAL.Dependency.Helper
         /// <summary>
         /// Only these keys decide whether two connection strings mean the same connection; other
         /// keys such as passwords or pooling options are ignored. Both spellings are listed because
-        /// Contains is case-sensitive.
+        /// Contains is case-sensitive. PostgreSQL's builder names its keys Host, Port, Database and
+        /// Username.
         /// </summary>
-        private string[] keys = new string[] { "Data Source", "DATA SOURCE", "User ID", "USER ID", "Initial Catalog" };
+        private string[] keys = new string[] { "Data Source", "DATA SOURCE", "User ID", "USER ID", "Initial Catalog", "Host", "Port", "Database", "Username" };
 
         #endregion Declarations
 
@@ -147,7 +148,6 @@ namespace ZENMETRA.DAL.Dependency.Helper
                 {
                     return item.Value;
                 }
-                return null;
             }
             return null;
         }
