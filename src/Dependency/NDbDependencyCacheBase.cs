@@ -259,7 +259,7 @@ namespace ZENMETRA.DAL.Dependency
             _cacheLock.EnterWriteLock();
             try
             {
-                if (_engineList.ContainsKey(hashCode))
+                if (_engineList.Assigned() && _engineList.ContainsKey(hashCode))
                 {
                     _engineList[hashCode].Dispose();
                     _engineList.Remove(hashCode);
@@ -273,40 +273,49 @@ namespace ZENMETRA.DAL.Dependency
 
         private void InitializeIfNeeded(string runtimeCriteria, string depenRuntimeCriteria)
         {
-            if (_engineList == null)
-                Start();
-
-            // depenRuntimeCriteria is used only when the engine is created. Later calls with the
-            // same runtimeCriteria get the existing engine whatever they pass.
-            var hashCode = runtimeCriteria.GetHashCode();
-
-            if (!_engineList.ContainsKey(hashCode))
+            // The upgradeable lock lets the list be read while no engine is being added, and be
+            // upgraded to the write lock to add one.
+            _cacheLock.EnterUpgradeableReadLock();
+            try
             {
-                _cacheLock.EnterWriteLock();
-                try
+                if (_engineList == null)
+                    Start();
+
+                // depenRuntimeCriteria is used only when the engine is created. Later calls with the
+                // same runtimeCriteria get the existing engine whatever they pass.
+                var hashCode = runtimeCriteria.GetHashCode();
+
+                if (!_engineList.ContainsKey(hashCode))
                 {
-                    // Checked again under the write lock, because another thread may have added
-                    // the engine after the unlocked check.
-                    if (_engineList.ContainsKey(hashCode))
-                        return;
+                    _cacheLock.EnterWriteLock();
+                    try
+                    {
+                        // Checked again under the write lock.
+                        if (_engineList.ContainsKey(hashCode))
+                            return;
 
-                    var engine = new NDbDependencyCacheEngine<TCacheItemType, TDbDependencyType, TDbConnectionType>(_connectionString, _cacheItemType, GetSqlParameterPrefix(), _onDemandCache, runtimeCriteria, depenRuntimeCriteria, Settings);
-                    engine.OnCacheDataChangeOccured += item_OnCacheDataChangeOccured;
-                    engine.OnCommandExecutionError += item_OnCommandExecutionError;
-                    engine.OnBeforeEngineStarted += item_OnBeforeEngineStarted;
-                    engine.OnDependencyStart += item_OnDependencyStart;
-                    engine.OnDependencyStop += item_OnDependencyStop;
+                        var engine = new NDbDependencyCacheEngine<TCacheItemType, TDbDependencyType, TDbConnectionType>(_connectionString, _cacheItemType, GetSqlParameterPrefix(), _onDemandCache, runtimeCriteria, depenRuntimeCriteria, Settings);
+                        engine.OnCacheDataChangeOccured += item_OnCacheDataChangeOccured;
+                        engine.OnCommandExecutionError += item_OnCommandExecutionError;
+                        engine.OnBeforeEngineStarted += item_OnBeforeEngineStarted;
+                        engine.OnDependencyStart += item_OnDependencyStart;
+                        engine.OnDependencyStop += item_OnDependencyStop;
 
-                    // The engine is added before it starts, and both steps run under the write
-                    // lock, so readers wait until startup has finished.
-                    _engineList.Add(hashCode, engine);
+                        // The engine is added before it starts, and both steps run under the write
+                        // lock, so readers wait until startup has finished.
+                        _engineList.Add(hashCode, engine);
 
-                    engine.Start(LastRowVersion);
+                        engine.Start(LastRowVersion);
+                    }
+                    finally
+                    {
+                        _cacheLock.ExitWriteLock();
+                    }
                 }
-                finally
-                {
-                    _cacheLock.ExitWriteLock();
-                }
+            }
+            finally
+            {
+                _cacheLock.ExitUpgradeableReadLock();
             }
         }
 

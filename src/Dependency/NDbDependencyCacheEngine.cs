@@ -162,6 +162,10 @@ namespace ZENMETRA.DAL.Dependency
         /// </summary>
         public void Start(object lastRowVersion)
         {
+            // A running engine keeps its listener.
+            if (Started)
+                return;
+
             _dbDependency = new TDbDependencyType() as IDbDependency;
             _dbDependency.Settings = _settings;
 
@@ -170,7 +174,9 @@ namespace ZENMETRA.DAL.Dependency
             if (lastRowVersion.Assigned()) _maxRvValue = lastRowVersion;
 
             // If the database is unreachable, a 15-second retry timer is started and the timer
-            // calls Start(null) later. Started prevents a second start once the engine is running.
+            // later calls Start with the stored row version, so the changes made meanwhile are
+            // reported as OfflineChanges. Started prevents a second start once the engine is
+            // running.
             if (StartDbConnectionTestTimmerIfNeeded() || Started)
                 return;
 
@@ -181,7 +187,7 @@ namespace ZENMETRA.DAL.Dependency
 
             // Besides checking that the query compiles, this replaces _cacheList with a new empty
             // dictionary. For an on-demand cache it is the only place the dictionary is created,
-            // because ExecuteCommand() returns early, and Get depends on it being non-null.
+            // because ExecuteCommand() returns early; until then Get finds nothing.
             CheckExecuteCommand();
 
             // When a last row version is given, the changes made while nothing was listening are
@@ -215,6 +221,9 @@ namespace ZENMETRA.DAL.Dependency
 
             try
             {
+                // While the database cannot be reached, or after Dispose, nothing is cached.
+                if (_cacheList.NotAssigned())
+                    return default(TCacheItemType);
 
                 if (_cacheList.ContainsKey(ToKeyValue(keys)))
                     return _cacheList[ToKeyValue(keys)];
@@ -242,7 +251,9 @@ namespace ZENMETRA.DAL.Dependency
         {
             _cacheLock.EnterReadLock();
 
-            try { return _cacheList.Select(c => c.Value); }
+            // A copy is returned, so enumerating it cannot meet a change made after the lock is
+            // released.
+            try { return _cacheList.Assigned() ? _cacheList.Select(c => c.Value).ToList() : new List<TCacheItemType>(); }
             finally { _cacheLock.ExitReadLock(); }
         }
 
@@ -322,7 +333,7 @@ namespace ZENMETRA.DAL.Dependency
 
                 if (_depenRuntimeCriteria.Assigned())
                 {
-                    _changePkColumnCommandText += " AND " + _depenRuntimeCriteria;
+                    _changePkColumnCommandText += " AND (" + _depenRuntimeCriteria + ")";
                 }
             }
 
@@ -400,9 +411,9 @@ namespace ZENMETRA.DAL.Dependency
             if (_connectionString.NotAssigned() || commandText.NotAssigned())
                 return;
 
-            // The old cache is discarded before the query runs. If the read fails part way, the
-            // cache holds only the rows read so far.
-            _cacheList = new Dictionary<string, TCacheItemType>();
+            // The rows are read into a new dictionary, which replaces the cache under the write
+            // lock once the read is complete. If the read fails, the old cache stays.
+            var cacheList = new Dictionary<string, TCacheItemType>();
 
             TCacheItemType cacheItem;
 
@@ -434,7 +445,7 @@ namespace ZENMETRA.DAL.Dependency
                             // configured every key is empty. A duplicate key makes Dictionary.Add
                             // throw and stops the load.
                             if (dictionaryKeyValue.Assigned())
-                                _cacheList.Add(dictionaryKeyValue, cacheItem);
+                                cacheList.Add(dictionaryKeyValue, cacheItem);
                         }
                     }
                 }
@@ -444,6 +455,10 @@ namespace ZENMETRA.DAL.Dependency
                         sqlCommand.Dispose();
                 }
             }
+
+            _cacheLock.EnterWriteLock();
+            try { _cacheList = cacheList; }
+            finally { _cacheLock.ExitWriteLock(); }
         }
 
 
@@ -845,23 +860,26 @@ namespace ZENMETRA.DAL.Dependency
 
         void tmr_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // The timer is stopped while the check runs so ticks cannot overlap. It restarts only
-            // after a failed check. An exception from Start is swallowed and leaves the timer
-            // stopped.
+            // The timer is stopped while the check runs so ticks cannot overlap. It restarts after
+            // a failed check, and after a failed Start, whose exception is logged.
             tmr.Stop();
 
             try
             {
                 if (this.CheckDbConnection())
                 {
-                    this.Start(null);
+                    this.Start(_maxRvValue);
                 }
                 else
                 {
                     tmr.Start();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                NTrace.Instance().Error(ex);
+                tmr.Start();
+            }
         }
 
         /// <summary>
@@ -897,6 +915,9 @@ namespace ZENMETRA.DAL.Dependency
 
         public void Dispose()
         {
+            // A scheduled retry must not start the disposed engine again.
+            tmr.Dispose();
+
             _cacheLock.EnterWriteLock();
 
             try

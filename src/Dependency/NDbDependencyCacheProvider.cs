@@ -246,14 +246,18 @@ namespace ZENMETRA.DAL.Dependency
 
         private void _cache_OnDependencyStop(object sender)
         {
-            if (OnDependencyStop.Assigned())
-                OnDependencyStop(this);
+            // The handler is read once, so a subscriber leaving on another thread cannot null it
+            // between the check and the call.
+            var handler = OnDependencyStop;
+            if (handler.Assigned())
+                handler(this);
         }
 
         private void _cache_OnDependencyStart(object sender)
         {
-            if (OnDependencyStart.Assigned())
-                OnDependencyStart(this);
+            var handler = OnDependencyStart;
+            if (handler.Assigned())
+                handler(this);
         }
 
         private INdbDependencyCache<TCacheItemType> GetOracle(string conStr)

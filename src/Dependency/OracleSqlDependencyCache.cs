@@ -64,12 +64,12 @@ namespace ZENMETRA.DAL.Dependency
         {
             // TableSpace is used as the owner prefix: "HR" and "EMP" give "SELECT ... FROM HR.EMP
             // ".
-            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _cacheItemType.Columns), GetUserName(), _cacheItemType.TableName);
+            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _cacheItemType.Columns), GetUserName(_cacheItemType), _cacheItemType.TableName);
         }
 
         protected override string GetDependencyCommandText()
         {
-            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _dependencyItemType.Columns), GetUserName(), _dependencyItemType.TableName);
+            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _dependencyItemType.Columns), GetUserName(_dependencyItemType), _dependencyItemType.TableName);
         }
 
         protected override string GetDependencyRuntimeCriteria(string criteria)
@@ -194,12 +194,12 @@ namespace ZENMETRA.DAL.Dependency
 
         #region Helper Functions
 
-        private string GetUserName()
+        private string GetUserName(NDepCacheItemType itemType)
         {
             string sUserName = string.Empty;
-            if (_cacheItemType.TableSpace.Assigned())
+            if (itemType.TableSpace.Assigned())
             {
-                sUserName = _cacheItemType.TableSpace + ".";
+                sUserName = itemType.TableSpace + ".";
             }
             return sUserName;
         }

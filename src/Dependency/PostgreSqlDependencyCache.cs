@@ -19,7 +19,8 @@ namespace ZENMETRA.DAL.Dependency
         #region Declerations
 
         /// <summary>
-        /// ilike makes the table match case-insensitive, and _ or % in the name act as wildcards.
+        /// ilike makes the table match case-insensitive; _ and % in the name are escaped, so they
+        /// match only themselves.
         /// Only primary key constraints are joined, so all other columns get PK '0'.
         /// </summary>
         private const string _columnCommand = "select DISTINCT C.column_name COLUMNNAME, CASE T.constraint_type WHEN 'PRIMARY KEY' THEN '1' ELSE '0' END PK, DATA_TYPE " +
@@ -44,14 +45,13 @@ namespace ZENMETRA.DAL.Dependency
         {
             // Column names go unquoted into the select list. TableSpace becomes a schema prefix:
             // TableSpace "sales" with TableName "orders" gives "SELECT id, rv FROM sales.orders ".
-            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _cacheItemType.Columns), GetUserName(), _cacheItemType.TableName);
+            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _cacheItemType.Columns), GetUserName(_cacheItemType), _cacheItemType.TableName);
         }
 
         protected override string GetDependencyCommandText()
         {
-            // The schema prefix comes from the cache item's TableSpace, not from the dependency
-            // item's.
-            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _dependencyItemType.Columns), GetUserName(), _dependencyItemType.TableName);
+            // The schema prefix comes from the dependency item's own TableSpace.
+            return string.Format("SELECT {0} FROM {1}{2} ", string.Join(", ", _dependencyItemType.Columns), GetUserName(_dependencyItemType), _dependencyItemType.TableName);
         }
 
         protected override string GetSqlParameterPrefix()
@@ -123,7 +123,7 @@ namespace ZENMETRA.DAL.Dependency
             AddRowVersionColumn(connectionString, cacheItemType.TableName.ToLowerInvariant());
             DataTable dt = new DataTable();
             // Single quotes are doubled so the name cannot close the literal in the query text.
-            NpgsqlDataAdapter da = new NpgsqlDataAdapter(string.Format(_columnCommand, cacheItemType.TableName.Replace("'", "''")), connectionString);
+            NpgsqlDataAdapter da = new NpgsqlDataAdapter(string.Format(_columnCommand, cacheItemType.TableName.Replace("'", "''").Replace("_", "\\_").Replace("%", "\\%")), connectionString);
             try
             {
                 da.SelectCommand.Connection.Open();
@@ -174,12 +174,12 @@ namespace ZENMETRA.DAL.Dependency
 
         #region Helper Functions
 
-        private string GetUserName()
+        private string GetUserName(NDepCacheItemType itemType)
         {
             string sUserName = string.Empty;
-            if (_cacheItemType.TableSpace.Assigned())
+            if (itemType.TableSpace.Assigned())
             {
-                sUserName = _cacheItemType.TableSpace + ".";
+                sUserName = itemType.TableSpace + ".";
             }
             return sUserName;
         }

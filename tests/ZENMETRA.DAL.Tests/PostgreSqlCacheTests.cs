@@ -115,13 +115,37 @@ namespace ZENMETRA.DAL.Tests
         [Fact]
         public void RuntimeCriteriaLimitTheCachedRows()
         {
-            var provider = new OrdersProvider(TestDatabase.CreateTable("zt_criteria")) { Criteria = "id > 1" };
+            var provider = new OrdersProvider(TestDatabase.CreateTable("zt_criteria")) { Criteria = "id = 3 OR id = 2" };
+            var events = new ConcurrentQueue<NDepChangeItemPkList>();
+            provider.OnCacheDataChangeOccured += (sender, info, items) => events.Enqueue(items);
             try
             {
                 provider.StartListener();
 
                 Assert.Equal(new[] { "three", "two" }, provider.GetEnumerator().Select(Name).OrderBy(n => n));
                 Assert.Null(provider.Get("1"));
+
+                TestDatabase.Execute("UPDATE zt_criteria SET name = @p0 WHERE id = @p1", "trois", 3);
+                Assert.True(TestDatabase.WaitFor(() => events.Count == 1));
+                Assert.Equal(3, Assert.Single(events.Single().Items).PkColumns["id"]);
+            }
+            finally
+            {
+                provider.DisposeAll();
+            }
+        }
+
+        [Fact]
+        public void WhileTheDatabaseCannotBeReachedTheCacheIsEmpty()
+        {
+            var builder = new NpgsqlConnectionStringBuilder(TestDatabase.ConnectionString) { Port = 1 };
+            var provider = new SettingsProvider(NDbDependencySettingsHelper.DependencySettingsByConnString(builder.ConnectionString, 0).ExSettings(true, new NDepCacheItemType { TableName = "zt_unreachable" }));
+            try
+            {
+                provider.StartListener();
+
+                Assert.Null(provider.Get("1"));
+                Assert.Empty(provider.GetEnumerator());
             }
             finally
             {
