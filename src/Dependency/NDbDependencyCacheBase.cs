@@ -241,11 +241,8 @@ namespace ZENMETRA.DAL.Dependency
             _cacheLock.EnterWriteLock();
             try
             {
-                // InitializeIfNeeded checks for null outside the lock, so two threads can both get
-                // here; the second must not replace the list.
-                if (_engineList != null)
-                    return;
-
+                // InitializeIfNeeded calls this only while the list is null, under its upgradeable
+                // lock, which one thread holds at a time.
                 _engineList = new Dictionary<int, NDbDependencyCacheEngine<TCacheItemType, TDbDependencyType, TDbConnectionType>>();
             }
             finally
@@ -290,10 +287,6 @@ namespace ZENMETRA.DAL.Dependency
                     _cacheLock.EnterWriteLock();
                     try
                     {
-                        // Checked again under the write lock.
-                        if (_engineList.ContainsKey(hashCode))
-                            return;
-
                         var engine = new NDbDependencyCacheEngine<TCacheItemType, TDbDependencyType, TDbConnectionType>(_connectionString, _cacheItemType, GetSqlParameterPrefix(), _onDemandCache, runtimeCriteria, depenRuntimeCriteria, Settings);
                         engine.OnCacheDataChangeOccured += item_OnCacheDataChangeOccured;
                         engine.OnCommandExecutionError += item_OnCommandExecutionError;

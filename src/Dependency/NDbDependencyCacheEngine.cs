@@ -162,7 +162,7 @@ namespace ZENMETRA.DAL.Dependency
         /// </summary>
         public void Start(object lastRowVersion)
         {
-            // A running engine keeps its listener.
+            // A running engine keeps its listener: Started prevents a second start.
             if (Started)
                 return;
 
@@ -175,9 +175,8 @@ namespace ZENMETRA.DAL.Dependency
 
             // If the database is unreachable, a 15-second retry timer is started and the timer
             // later calls Start with the stored row version, so the changes made meanwhile are
-            // reported as OfflineChanges. Started prevents a second start once the engine is
-            // running.
-            if (StartDbConnectionTestTimmerIfNeeded() || Started)
+            // reported as OfflineChanges.
+            if (StartDbConnectionTestTimmerIfNeeded())
                 return;
 
             if (OnBeforeEngineStarted.Assigned())
