@@ -334,17 +334,17 @@ namespace ZENMETRA.DAL.Dependency
             SetColumns();
 
             var engine = (NDbDependencyCacheEngine<TCacheItemType, TDbDependencyType, TDbConnectionType>)sender;
-            var tmpS = GetCommandText();
+            var commandText = GetCommandText();
 
             if (!string.IsNullOrEmpty(GetRuntimeCriteria(engine._runtimeCriteria)))
-                tmpS += " WHERE (" + GetRuntimeCriteria(engine._runtimeCriteria) + ")";
+                commandText += " WHERE (" + GetRuntimeCriteria(engine._runtimeCriteria) + ")";
 
-            var tmpS2 = GetDependencyCommandText();
+            var dependencyCommandText = GetDependencyCommandText();
             if (!string.IsNullOrEmpty(GetDependencyRuntimeCriteria(engine._depenRuntimeCriteria)))
-                tmpS2 += " WHERE (" + GetDependencyRuntimeCriteria(engine._depenRuntimeCriteria) + ")";
+                dependencyCommandText += " WHERE (" + GetDependencyRuntimeCriteria(engine._depenRuntimeCriteria) + ")";
 
-            engine._dbCommandText = tmpS;
-            engine._dependencyCommandText = tmpS2;
+            engine._dbCommandText = commandText;
+            engine._dependencyCommandText = dependencyCommandText;
         }
 
 

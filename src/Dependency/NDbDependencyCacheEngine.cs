@@ -176,7 +176,7 @@ namespace ZENMETRA.DAL.Dependency
             // If the database is unreachable, a 15-second retry timer is started and the timer
             // later calls Start with the stored row version, so the changes made meanwhile are
             // reported as OfflineChanges.
-            if (StartDbConnectionTestTimmerIfNeeded())
+            if (StartDbConnectionTestTimerIfNeeded())
                 return;
 
             if (OnBeforeEngineStarted.Assigned())
@@ -635,7 +635,7 @@ namespace ZENMETRA.DAL.Dependency
                 {
                     RecycleObjects();
                     
-                    if (notificationInfo != DependencyNotificationInfo.Error  || !StartDbConnectionTestTimmerIfNeeded())
+                    if (notificationInfo != DependencyNotificationInfo.Error  || !StartDbConnectionTestTimerIfNeeded())
                         StartDbListener();
                 }
 
@@ -727,7 +727,7 @@ namespace ZENMETRA.DAL.Dependency
         /// <returns></returns>
         private TCacheItemType LoadDemandItem(params string[] keys)
         {
-            TCacheItemType dr = default(TCacheItemType);
+            TCacheItemType demandItem = default(TCacheItemType);
 
             using (TDbConnectionType sqlConnection = new TDbConnectionType())
             {
@@ -753,18 +753,18 @@ namespace ZENMETRA.DAL.Dependency
                             // returned and nothing is cached, so the next Get queries again.
                             if (drReader.Read())
                             {
-                                dr = new TCacheItemType();
-                                dr.SetValues(drReader);
+                                demandItem = new TCacheItemType();
+                                demandItem.SetValues(drReader);
                                 dictionaryKeyValue = ToKeyValue(drReader);
 
                                 if (dictionaryKeyValue.Assigned())
-                                    _cacheList.Add(dictionaryKeyValue, dr);
+                                    _cacheList.Add(dictionaryKeyValue, demandItem);
 
                             }
                         }
                     }
 
-                    return dr;
+                    return demandItem;
                 }
                 finally
                 {
@@ -839,7 +839,7 @@ namespace ZENMETRA.DAL.Dependency
         /// Db sistemine başlangıç yaptığımız zaman eğer db ye test bazlı bağlanmız gerekiyorsa bir tane check db connection test tetikliyoruz
         /// </summary>
         /// <returns>Db test mevcut ise true, eğer değil ise false dönüyor.</returns>
-        private bool StartDbConnectionTestTimmerIfNeeded()
+        private bool StartDbConnectionTestTimerIfNeeded()
         {
             if (this.CheckDbConnection())
                 return false;
@@ -893,12 +893,12 @@ namespace ZENMETRA.DAL.Dependency
 
             try
             {
-                using (TDbConnectionType oraConnection = new TDbConnectionType())
+                using (TDbConnectionType dbConnection = new TDbConnectionType())
                 {
-                    int connectionTimeout = oraConnection.ConnectionTimeout;
-                    oraConnection.ConnectionString = _connectionString;
-                    oraConnection.Open();
-                    oraConnection.Close();
+                    int connectionTimeout = dbConnection.ConnectionTimeout;
+                    dbConnection.ConnectionString = _connectionString;
+                    dbConnection.Open();
+                    dbConnection.Close();
                 }
 
                 return true;

@@ -152,14 +152,14 @@ namespace ZENMETRA.DAL.Dependency
                 {
                     // This is evaluated on every access, so an override whose connection string
                     // changes switches to another engine.
-                    int conSHashCode = ConnectionStringHashCode();
-                    if (!_dbDependencyCache.ContainsKey(conSHashCode))
+                    int connectionStringHashCode = ConnectionStringHashCode();
+                    if (!_dbDependencyCache.ContainsKey(connectionStringHashCode))
                     {
                         _lock.EnterWriteLock();
-                        if (!_dbDependencyCache.ContainsKey(conSHashCode))
-                            _dbDependencyCache.Add(conSHashCode, Initialize());
+                        if (!_dbDependencyCache.ContainsKey(connectionStringHashCode))
+                            _dbDependencyCache.Add(connectionStringHashCode, Initialize());
                     }
-                    return _dbDependencyCache[conSHashCode]; ;
+                    return _dbDependencyCache[connectionStringHashCode]; ;
                 }
                 finally
                 {

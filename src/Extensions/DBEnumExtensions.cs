@@ -90,13 +90,13 @@ namespace ZENMETRA.DAL.Extensions
             FieldInfo info = type.GetField(@enum.ToString());
             if (info == null)
                 NTrace.Instance().Fatal("Null Field info : " + @enum.ToString());
-            var obj = info.Assigned() ? info.GetCustomAttributes(typeof(NDBValueAttribute), false).SingleOrDefault() : null;
+            var attribute = info.Assigned() ? info.GetCustomAttributes(typeof(NDBValueAttribute), false).SingleOrDefault() : null;
             // Without the attribute, or without a member of this value, the stored value is the
             // integer.
-            var att = obj != null ? ((NDBValueAttribute)obj).Value : Convert.ToInt32(@enum);
+            var dbValue = attribute != null ? ((NDBValueAttribute)attribute).Value : Convert.ToInt32(@enum);
 
-            EnumValues[key] = att;
-            return att;
+            EnumValues[key] = dbValue;
+            return dbValue;
         }
 
         public static object GetEnumFromDbValue<T>(object value)

@@ -126,7 +126,7 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
             NCrType crType = criteria.CriteriaType.Value;
             if (criteria.Right.NotAssigned() && (crType == NCrType.IsEqualTo || crType == NCrType.IsNotEqualTo))
                 crType = crType == NCrType.IsEqualTo ? NCrType.IsNull : NCrType.IsNotNull;
-            string restr = _criteriaToString[crType];
+            string operatorText = _criteriaToString[crType];
             string left = criteria.Left.ToString();
             if (crType == NCrType.IsNotNull || crType == NCrType.IsNull) right = "";
             else
@@ -151,7 +151,7 @@ namespace ZENMETRA.DAL.DataAccess.Criteria
                 }
             }
 
-            return string.Format("{0}( {1} {2} {3} )", (criteria.ApplyNot? "NOT" : ""), left, restr, right);
+            return string.Format("{0}( {1} {2} {3} )", (criteria.ApplyNot? "NOT" : ""), left, operatorText, right);
         }
         #endregion
 

@@ -22,13 +22,13 @@ namespace ZENMETRA.DAL.Dependency.Base
             string criteria = null;
             string tableName = null;
 
-            string[] splitCommand = command.Split(new string[] { " WHERE " }, StringSplitOptions.RemoveEmptyEntries);
-            if (splitCommand.Count() > 1)
-                criteria = splitCommand[1];
+            string[] whereParts = command.Split(new string[] { " WHERE " }, StringSplitOptions.RemoveEmptyEntries);
+            if (whereParts.Count() > 1)
+                criteria = whereParts[1];
 
-            string[] splitCommand2 = splitCommand[0].Split(new string[] { " FROM " }, StringSplitOptions.RemoveEmptyEntries);
-            if (splitCommand2.Count() > 1)
-                tableName = splitCommand2[1].Trim();
+            string[] fromParts = whereParts[0].Split(new string[] { " FROM " }, StringSplitOptions.RemoveEmptyEntries);
+            if (fromParts.Count() > 1)
+                tableName = fromParts[1].Trim();
 
             _callBack = new GenericDbDependencyCallBack(Guid.Parse(_id), tableName, criteria, _settings);
             _callBack.OnChangeData += new ChangeDataEvent(_callBack_OnChangeData);

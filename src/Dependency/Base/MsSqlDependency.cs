@@ -37,27 +37,27 @@ namespace ZENMETRA.DAL.Dependency.Base
             {
                 // This starting value is never used, because the outer condition lets only the
                 // four listed kinds reach the switch.
-                DependencyNotificationInfo notInfo = DependencyNotificationInfo.Insert;
+                DependencyNotificationInfo notificationInfo = DependencyNotificationInfo.Insert;
 
                 switch (e.Info)
                 {
                     case SqlNotificationInfo.Delete:
-                        notInfo = DependencyNotificationInfo.Delete;
+                        notificationInfo = DependencyNotificationInfo.Delete;
                         break;
                     case SqlNotificationInfo.Insert:
-                        notInfo = DependencyNotificationInfo.Insert;
+                        notificationInfo = DependencyNotificationInfo.Insert;
                         break;
                     case SqlNotificationInfo.Update:
-                        notInfo = DependencyNotificationInfo.Update;
+                        notificationInfo = DependencyNotificationInfo.Update;
                         break;
                     case SqlNotificationInfo.Truncate:
-                        notInfo = DependencyNotificationInfo.Truncate;
+                        notificationInfo = DependencyNotificationInfo.Truncate;
                         break;
                     default:
                         break;
                 }
 
-                FireOnChangeEvents(notInfo, new DataChangedEventArgs());
+                FireOnChangeEvents(notificationInfo, new DataChangedEventArgs());
             }
             else if (e.Info == SqlNotificationInfo.Invalid)
             {

@@ -51,19 +51,19 @@ namespace ZENMETRA.DAL.Dependency.Base
             // ignored.
             if (e.Info == OracleNotificationInfo.Delete || e.Info == OracleNotificationInfo.Insert || e.Info == OracleNotificationInfo.Update)
             {
-                var nInfo = DependencyNotificationInfo.Insert;
+                var notificationInfo = DependencyNotificationInfo.Insert;
                 switch (e.Info)
                 {
                     case OracleNotificationInfo.Delete:
-                        nInfo = DependencyNotificationInfo.Delete;
+                        notificationInfo = DependencyNotificationInfo.Delete;
                         break;
 
                     case OracleNotificationInfo.Insert:
-                        nInfo = DependencyNotificationInfo.Insert;
+                        notificationInfo = DependencyNotificationInfo.Insert;
                         break;
 
                     case OracleNotificationInfo.Update:
-                        nInfo = DependencyNotificationInfo.Update;
+                        notificationInfo = DependencyNotificationInfo.Update;
                         break;
                 }
 
@@ -79,7 +79,7 @@ namespace ZENMETRA.DAL.Dependency.Base
                     }
                 }
 
-                FireOnChangeEvents(nInfo, new DataChangedEventArgs(rowIds.ToArray()));
+                FireOnChangeEvents(notificationInfo, new DataChangedEventArgs(rowIds.ToArray()));
             }
             else if (e.Info == OracleNotificationInfo.Error)
             {

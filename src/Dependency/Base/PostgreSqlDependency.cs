@@ -21,9 +21,9 @@ namespace ZENMETRA.DAL.Dependency.Base
         #region Variable(s)
 
         /// <summary>
-        /// The TH
+        /// The listener thread
         /// </summary>
-        private Thread th;
+        private Thread _listenerThread;
 
         /// <summary>
         /// The table name
@@ -39,7 +39,7 @@ namespace ZENMETRA.DAL.Dependency.Base
         /// The check connection timer
         /// </summary>
 
-        private System.Timers.Timer _chcekConnectionTimer = new System.Timers.Timer(15000);
+        private System.Timers.Timer _checkConnectionTimer = new System.Timers.Timer(15000);
 
         /// <summary>
         /// The listen database
@@ -57,21 +57,21 @@ namespace ZENMETRA.DAL.Dependency.Base
         {
             // The timer has a 15000 ms interval but is only started in RunDependency, so the
             // connection probe runs every 15 seconds once listening has begun.
-            _chcekConnectionTimer.Elapsed += _chcekConnectionTimer_Elapsed;
+            _checkConnectionTimer.Elapsed += _checkConnectionTimer_Elapsed;
         }
 
         /// <summary>
-        /// Handles the Elapsed event of the _chcekConnectionTimer control.
+        /// Handles the Elapsed event of the _checkConnectionTimer control.
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="ElapsedEventArgs"/> instance containing the event data.</param>
-        private void _chcekConnectionTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private void _checkConnectionTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // The timer is stopped during the probe so a slow open cannot overlap the next tick.
             // The Assigned checks are needed because Dispose sets the field to null.
-            if (_chcekConnectionTimer.Assigned())
+            if (_checkConnectionTimer.Assigned())
             {
-                _chcekConnectionTimer.Stop();
+                _checkConnectionTimer.Stop();
             }
 
             try
@@ -94,9 +94,9 @@ namespace ZENMETRA.DAL.Dependency.Base
             }
             finally
             {
-                if (_chcekConnectionTimer.Assigned())
+                if (_checkConnectionTimer.Assigned())
                 {
-                    _chcekConnectionTimer.Start();
+                    _checkConnectionTimer.Start();
                 }
             }
         }
@@ -136,13 +136,13 @@ namespace ZENMETRA.DAL.Dependency.Base
         /// <summary>
         /// Notifies the change event.
         /// </summary>
-        /// <param name="nInfo">The n information.</param>
+        /// <param name="notificationInfo">The notification kind.</param>
         /// <param name="rowIds">The row ids.</param>
-        private void NotifyChangeEvent(DependencyNotificationInfo nInfo, string rowIds)
+        private void NotifyChangeEvent(DependencyNotificationInfo notificationInfo, string rowIds)
         {
             // Only Invalid goes to the error event. Error from the probe or from an unknown
             // operation takes the change path below.
-            if (nInfo == DependencyNotificationInfo.Invalid)
+            if (notificationInfo == DependencyNotificationInfo.Invalid)
             {
                 FireOnErrorEvents(new NDependencyCommandArgs()
                 {
@@ -153,15 +153,15 @@ namespace ZENMETRA.DAL.Dependency.Base
                 return;
             }
 
-            var rIds = new List<object>();
+            var changedRowIds = new List<object>();
 
             if (rowIds.Assigned())
-                rIds.Add(rowIds);
+                changedRowIds.Add(rowIds);
 
             // The ids are filtered against whereCriteria. Without criteria or ids, the list comes
             // back unchanged.
-            rIds = GetChangedRowIds(rIds);
-            FireOnChangeEvents(nInfo, new DataChangedEventArgs(rIds.ToArray()));
+            changedRowIds = GetChangedRowIds(changedRowIds);
+            FireOnChangeEvents(notificationInfo, new DataChangedEventArgs(changedRowIds.ToArray()));
         }
 
         #endregion Constructor(s)
@@ -191,10 +191,10 @@ namespace ZENMETRA.DAL.Dependency.Base
             tableName = GetTableName(command).ToLowerInvariant();
             // The split is case-sensitive and needs the surrounding spaces. "SELECT * FROM orders
             // WHERE id > 5" gives whereCriteria "id > 5"; a lower-case "where" is not split.
-            var commName = command.Split(new string[] { " WHERE " }, StringSplitOptions.None);
-            if (commName.Count() > 1)
+            var commandParts = command.Split(new string[] { " WHERE " }, StringSplitOptions.None);
+            if (commandParts.Count() > 1)
             {
-                whereCriteria = commName[1];
+                whereCriteria = commandParts[1];
             }
 
             // The triggers are created synchronously before the thread starts, so their failures
@@ -202,9 +202,9 @@ namespace ZENMETRA.DAL.Dependency.Base
             CreateTriggerFunction(connectionString, tableName.Trim());
             // The listener gets its own thread because ExecuteListener blocks in its wait loop
             // until _listenDb is cleared.
-            th = new Thread(new ThreadStart(RunDep));
-            th.Start();
-            this._chcekConnectionTimer.Start();
+            _listenerThread = new Thread(new ThreadStart(RunDep));
+            _listenerThread.Start();
+            this._checkConnectionTimer.Start();
         }
 
         /// <summary>
@@ -319,11 +319,11 @@ namespace ZENMETRA.DAL.Dependency.Base
 
             // "SELECT id FROM orders WHERE x=1" splits into ["SELECT id", "orders", "x=1"], so
             // index 1 is the table. Without " FROM " this returns empty.
-            var tbl = command.Split(new string[] { " FROM ", " WHERE " }, StringSplitOptions.RemoveEmptyEntries);
+            var tableParts = command.Split(new string[] { " FROM ", " WHERE " }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (tbl.Count() > 1)
+            if (tableParts.Count() > 1)
             {
-                return tbl[1];
+                return tableParts[1];
             }
 
             return string.Empty;
@@ -478,13 +478,13 @@ namespace ZENMETRA.DAL.Dependency.Base
 
             // The listener thread itself disposes this when it reports its own failure, and then
             // must not wait for itself.
-            if (th.Assigned() && th != Thread.CurrentThread)
+            if (_listenerThread.Assigned() && _listenerThread != Thread.CurrentThread)
             {
                 // This spins until the listener thread ends, so UNLISTEN is sent only after the
                 // loop has stopped.
                 do
                 {
-                } while (th.IsAlive);
+                } while (_listenerThread.IsAlive);
             }
 
             // With unlisten, ExecuteListener sends the command on a new connection and returns
@@ -499,9 +499,9 @@ namespace ZENMETRA.DAL.Dependency.Base
             }
 
             // The Elapsed handler checks Assigned because the field becomes null here.
-            this._chcekConnectionTimer.Stop();
-            this._chcekConnectionTimer.Dispose();
-            this._chcekConnectionTimer = null;
+            this._checkConnectionTimer.Stop();
+            this._checkConnectionTimer.Dispose();
+            this._checkConnectionTimer = null;
         }
 
         #endregion Method(s)
