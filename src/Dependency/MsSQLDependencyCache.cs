@@ -48,8 +48,8 @@ namespace ZENMETRA.DAL.Dependency
             // Returns early only when columns, keys and row-version name are all set. Otherwise it
             // queries the schema and fills only the missing parts, so values already supplied stay
             // as they are.
-            if (((object)cacheItemType.Columns).Assigned() && cacheItemType.Columns.Count() > 0 &&
-               ((object)cacheItemType.KeyColumnNames).Assigned() && cacheItemType.KeyColumnNames.Count() > 0 &&
+            if (cacheItemType.Columns.Assigned() && cacheItemType.Columns.Count() > 0 &&
+               cacheItemType.KeyColumnNames.Assigned() && cacheItemType.KeyColumnNames.Count() > 0 &&
                cacheItemType.RowVersionColumnName.Assigned())
             {
                 return;
@@ -65,7 +65,7 @@ namespace ZENMETRA.DAL.Dependency
                 da.SelectCommand.Connection.Open();
                 da.Fill(dtColumns);
                 //keys
-                if (((object)cacheItemType.KeyColumnNames).NotAssigned() || cacheItemType.KeyColumnNames.Count() == 0)
+                if (cacheItemType.KeyColumnNames.NotAssigned() || cacheItemType.KeyColumnNames.Count() == 0)
                 {
                     // Timestamp columns are left out of the key even when they belong to the
                     // primary key. Only rows whose PK flag is "1" count.
@@ -73,7 +73,7 @@ namespace ZENMETRA.DAL.Dependency
                                             .Select(r => r["COLUMNNAME"].ToString()).ToArray();
                 }
                 //columns
-                if (((object)cacheItemType.Columns).NotAssigned() || cacheItemType.Columns.Count() == 0 )
+                if (cacheItemType.Columns.NotAssigned() || cacheItemType.Columns.Count() == 0 )
                 {
                     // Text, ntext and image columns are excluded here, so the generated SELECT
                     // never reads them.

@@ -161,7 +161,6 @@ namespace ZENMETRA.DAL.Dependency
             try
             {
                 var dict = new Dictionary<string, List<string>>();
-                List<string> columns = null; string tableName = null;
 
                 // Each row is expected to have tablename and columnname. Rows are grouped by
                 // table, and columns keep their row order, so (A,x),(B,y),(A,z) gives A:[x,z],
@@ -171,13 +170,12 @@ namespace ZENMETRA.DAL.Dependency
 
                     while (dr.Read())
                     {
-                        tableName = (string)dr["tablename"];
+                        var tableName = (string)dr["tablename"];
 
                         if (!dict.ContainsKey(tableName))
                             dict.Add(tableName, new List<string>());
 
-                        columns = dict[tableName];
-                        columns.Add((string)dr["columnname"]);
+                        dict[tableName].Add((string)dr["columnname"]);
                     }
                 });
 

@@ -166,7 +166,7 @@ namespace ZENMETRA.DAL.Dependency
             if (Started)
                 return;
 
-            _dbDependency = new TDbDependencyType() as IDbDependency;
+            _dbDependency = new TDbDependencyType();
             _dbDependency.Settings = _settings;
 
             // This is stored before the connection test, so a retry started by the timer still
@@ -276,7 +276,7 @@ namespace ZENMETRA.DAL.Dependency
                 // command text is set each time.
                 if (_serviceAvailableConnection.NotAssigned())
                 {
-                    _serviceAvailableConnection = new TDbConnectionType() as IDbConnection;
+                    _serviceAvailableConnection = new TDbConnectionType();
                     _serviceAvailableConnection.ConnectionString = _connectionString;
                 }
 
@@ -356,7 +356,7 @@ namespace ZENMETRA.DAL.Dependency
         private void StartDbListener()
         {
             if (_dbDependency == null)
-                _dbDependency = new TDbDependencyType() as IDbDependency;
+                _dbDependency = new TDbDependencyType();
 
             _dbDependency.DataChangeOccureEvent += new DataChangeOccure(_dbDependency_DataChangeOccureEvent);
             _dbDependency.CommandExecutionErrorEvent += new CommandExecutionError(_dbDependency_CommandExecutionErrorEvent);
@@ -895,7 +895,6 @@ namespace ZENMETRA.DAL.Dependency
             {
                 using (TDbConnectionType dbConnection = new TDbConnectionType())
                 {
-                    int connectionTimeout = dbConnection.ConnectionTimeout;
                     dbConnection.ConnectionString = _connectionString;
                     dbConnection.Open();
                     dbConnection.Close();

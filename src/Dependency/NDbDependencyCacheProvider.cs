@@ -159,7 +159,7 @@ namespace ZENMETRA.DAL.Dependency
                         if (!_dbDependencyCache.ContainsKey(connectionStringHashCode))
                             _dbDependencyCache.Add(connectionStringHashCode, Initialize());
                     }
-                    return _dbDependencyCache[connectionStringHashCode]; ;
+                    return _dbDependencyCache[connectionStringHashCode];
                 }
                 finally
                 {

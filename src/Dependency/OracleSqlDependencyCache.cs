@@ -120,7 +120,7 @@ namespace ZENMETRA.DAL.Dependency
 
         internal void SetColumns(ref NDepCacheItemType cacheItemType)
         {
-            OracleSqlDependencyCache<TCacheItemType>.SetColumns(ref cacheItemType, _connectionString);
+            SetColumns(ref cacheItemType, _connectionString);
         }
 
         #region Static Funktions
@@ -154,21 +154,21 @@ namespace ZENMETRA.DAL.Dependency
                 {
                     // Keys are primary key columns whose DATA_TYPE text is not exactly
                     // "timestamp".
-                    cacheItemType.KeyColumnNames = dt.Rows.Cast<System.Data.DataRow>()
+                    cacheItemType.KeyColumnNames = dt.Rows.Cast<DataRow>()
                                                         .Where(r => r["PK"].ToString() == "1" && r["DATA_TYPE"].ToString() != "timestamp")
                                                         .Select(r => r["COLUMNNAME"].ToString())
                                                                     .ToArray<string>();
                 }
                 if (cacheItemType.Columns.NotAssigned() || cacheItemType.Columns.Count() == 0)
                 {
-                    cacheItemType.Columns = dt.Rows.Cast<System.Data.DataRow>()
+                    cacheItemType.Columns = dt.Rows.Cast<DataRow>()
                                                         .Select(r => r["COLUMNNAME"].ToString())
                                                                     .ToArray<string>();
                 }
                 if (cacheItemType.RowVersionColumnName.NotAssigned())
                 {
                     // Null when the table has no rv column in any letter case.
-                    cacheItemType.RowVersionColumnName = dt.Rows.Cast<System.Data.DataRow>()
+                    cacheItemType.RowVersionColumnName = dt.Rows.Cast<DataRow>()
                                                                 .Where(r => r["COLUMNNAME"].ToString().ToLowerInvariant() == "rv")
                                                                 .Select(r => r["COLUMNNAME"].ToString())
                                                                     .FirstOrDefault<string>();

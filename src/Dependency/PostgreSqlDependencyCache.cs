@@ -61,8 +61,8 @@ namespace ZENMETRA.DAL.Dependency
 
         protected override void SetColumns()
         {
-            PostgreSqlDependencyCache<TCacheItemType>.SetColumns(ref _cacheItemType, _connectionString);
-            PostgreSqlDependencyCache<TCacheItemType>.SetColumns(ref _dependencyItemType, _connectionString);
+            SetColumns(ref _cacheItemType, _connectionString);
+            SetColumns(ref _dependencyItemType, _connectionString);
         }
 
         protected override string GetTablesCommand()
@@ -132,14 +132,14 @@ namespace ZENMETRA.DAL.Dependency
                 {
                     // Timestamp columns are kept out of the key. StartsWith also catches forms
                     // such as "timestamp without time zone".
-                    cacheItemType.KeyColumnNames = dt.Rows.Cast<System.Data.DataRow>()
+                    cacheItemType.KeyColumnNames = dt.Rows.Cast<DataRow>()
                                                         .Where(r => r["PK"].ToString() == "1" && !r["DATA_TYPE"].ToString().StartsWith("timestamp"))
                                                         .Select(r => r["COLUMNNAME"].ToString())
                                                                     .ToArray<string>();
                 }
                 if (cacheItemType.Columns.NotAssigned() || cacheItemType.Columns.Count() == 0)
                 {
-                    cacheItemType.Columns = dt.Rows.Cast<System.Data.DataRow>()
+                    cacheItemType.Columns = dt.Rows.Cast<DataRow>()
                                                         .Select(r => r["COLUMNNAME"].ToString())
                                                                     .ToArray<string>();
                 }
@@ -147,7 +147,7 @@ namespace ZENMETRA.DAL.Dependency
                 {
                     // Stays null when no column is named rv in any letter case. The name keeps the
                     // spelling the database returns.
-                    cacheItemType.RowVersionColumnName = dt.Rows.Cast<System.Data.DataRow>()
+                    cacheItemType.RowVersionColumnName = dt.Rows.Cast<DataRow>()
                                                                 .Where(r => r["COLUMNNAME"].ToString().ToLowerInvariant() == "rv")
                                                                 .Select(r => r["COLUMNNAME"].ToString())
                                                                     .FirstOrDefault<string>();

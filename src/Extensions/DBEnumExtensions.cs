@@ -3,7 +3,6 @@ using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.DAL.Attributes;
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
@@ -16,7 +15,7 @@ namespace ZENMETRA.DAL.Extensions
         /// One shared cache for both directions, keyed by string hashes. Entries are never removed,
         /// and colliding keys share a slot.
         /// </summary>
-        private static readonly ConcurrentDictionary<int, Object> EnumValues = new ConcurrentDictionary<int, object>(new Dictionary<int, object>());
+        private static readonly ConcurrentDictionary<int, Object> EnumValues = new ConcurrentDictionary<int, object>();
 
         /// <summary>
         /// Returns the attribute value, else the numeric value. A value with no named field, such
@@ -118,11 +117,10 @@ namespace ZENMETRA.DAL.Extensions
 
             // Exact, case-sensitive text match. When nothing is found, null is cached, but a null
             // read counts as a miss, so the search repeats.
-            var foundItem = Enum.GetValues(type).Cast<Enum>()
-                        .Select(enumItem => new { enumItem, fi = type.GetField(enumItem.ToString()) })
-                        .Select(a => new { a, att = a.fi.GetCustomAttributes(typeof(NDBValueAttribute), false).SingleOrDefault() })
-                        .Where(a => a.att != null && value.ToString().Equals(((NDBValueAttribute)a.att).Value.ToString()))
-                        .Select(a => a.a.enumItem).FirstOrDefault();
+            var foundItem = (from enumItem in Enum.GetValues(type).Cast<Enum>()
+                             let att = type.GetField(enumItem.ToString()).GetCustomAttributes(typeof(NDBValueAttribute), false).SingleOrDefault()
+                             where att != null && value.ToString().Equals(((NDBValueAttribute)att).Value.ToString())
+                             select enumItem).FirstOrDefault();
 
             EnumValues[key] = foundItem;
 

@@ -118,10 +118,10 @@ namespace ZENMETRA.DAL.Dependency.Base
 
         public override void StopDependency(string connectionString)
         {
-            System.Data.SqlClient.SqlDependency.Stop(connectionString);
+            SqlDependency.Stop(connectionString);
         }
 
-        public async override System.Threading.Tasks.Task RunDependencyAsync(string connectionString, string command)
+        public async override Task RunDependencyAsync(string connectionString, string command)
         {
             _connectionString = connectionString;
             _command = command;

@@ -62,8 +62,7 @@ namespace ZENMETRA.DAL.Dependency.Helper
             var cacheItem = new CacheItem(dependencyKey, callBack);
             // For a new key AddOrGetExisting returns a CacheItem whose Value is null, so a duplicate
             // id leaves the first callback in place and yields false.
-            var res = _dependencies.AddOrGetExisting(cacheItem, new CacheItemPolicy()).Value == null;
-            return res;
+            return _dependencies.AddOrGetExisting(cacheItem, new CacheItemPolicy()).Value == null;
         }
 
         /// <summary>
@@ -75,8 +74,7 @@ namespace ZENMETRA.DAL.Dependency.Helper
             var dependencyKey = callBack.SubscriberId.ToString();
             // Remove returns the removed value or null, so false means no subscription had this
             // id.
-            var res = _dependencies.Remove(dependencyKey).Assigned();
-            return res;
+            return _dependencies.Remove(dependencyKey).Assigned();
         }
 
         /// <summary>
@@ -238,8 +236,7 @@ namespace ZENMETRA.DAL.Dependency.Helper
             {
                 throw serviceResponse.Error;
             }
-            var result = NSerializer.JSONSimple.Deserialize<T>(serviceResponse.ResultObject.ToString());
-            return result;
+            return NSerializer.JSONSimple.Deserialize<T>(serviceResponse.ResultObject.ToString());
         }
 
 

@@ -3,6 +3,7 @@ using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.DAL.Dependency.Base;
 using ZENMETRA.DAL.Dependency.DTO;
 using System;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Net.Http;
@@ -25,8 +26,8 @@ namespace ZENMETRA.DAL.Dependency.Helper
         /// Keyed by string.GetHashCode of the first connection string seen. That value is only
         /// meaningful inside this process.
         /// </summary>
-        private System.Collections.Generic.Dictionary<int, ConnStringHitCountPair<TDbConnectionStringBuilder>> _connectionStrings =
-                            new System.Collections.Generic.Dictionary<int, ConnStringHitCountPair<TDbConnectionStringBuilder>>();
+        private Dictionary<int, ConnStringHitCountPair<TDbConnectionStringBuilder>> _connectionStrings =
+                            new Dictionary<int, ConnStringHitCountPair<TDbConnectionStringBuilder>>();
 
         /// <summary>
         /// Only these keys decide whether two connection strings mean the same connection; other
